@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 
@@ -22,7 +23,7 @@ public partial class App : Application
         {
             try
             {
-                using var previous = System.Diagnostics.Process.GetProcessById(processId);
+                using var previous = Process.GetProcessById(processId);
                 // Waits at most 15 seconds for the old copy to exit; if it is still running, this
                 // copy quits with code 1 so two copies never overlap.
                 if (!previous.WaitForExit(15000)) { Shutdown(1); return; }
@@ -31,7 +32,7 @@ public partial class App : Application
         }
         // Access denied on the gate is taken to mean another copy already holds it.
         try { instance = new SingleInstanceGate(); }
-        catch (UnauthorizedAccessException) { System.Windows.MessageBox.Show("CYVOVAN 已在运行，请从任务栏或托盘打开。", "CYVOVAN"); Shutdown(0); return; }
+        catch (UnauthorizedAccessException) { MessageBox.Show("CYVOVAN 已在运行，请从任务栏或托盘打开。", "CYVOVAN"); Shutdown(0); return; }
         if (!instance.IsFirst) { SingleInstanceGate.ActivateExisting(); Shutdown(0); return; }
         var window = new MainWindow();
         MainWindow = window;
@@ -39,8 +40,8 @@ public partial class App : Application
         // gate.
         if (e.Args.Contains("--smoke-test"))
         {
-            window.Measure(new System.Windows.Size(900, 620));
-            window.Arrange(new System.Windows.Rect(0, 0, 900, 620));
+            window.Measure(new Size(900, 620));
+            window.Arrange(new Rect(0, 0, 900, 620));
             Shutdown(0);
             return;
         }

@@ -13,15 +13,15 @@ namespace Lorvotra;
 internal static class CachedSubscription
 {
     internal record Data(string SessionKey, DateTimeOffset SavedAt, string Account, Node[] Nodes);
-    private static readonly string FilePath = System.IO.Path.Combine(
+    private static readonly string FilePath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CYVOVAN", "nodes.bin");
-    private static readonly byte[] Entropy = System.Text.Encoding.UTF8.GetBytes("CYVOVAN.Windows.Nodes.v1");
+    private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("CYVOVAN.Windows.Nodes.v1");
     /// <summary>
     /// Stores only the SHA-256 hex of the token (64 characters), so a different token no longer
     /// matches the cache.
     /// </summary>
     private static string SessionKey(string token) =>
-        System.Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(token)));
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token)));
     public static Data? Read(string token)
     {
         try
